@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.ServiceProcess;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using VideoOS.Platform.Data;
+using VideoOS.Platform.Metadata;
+using VideoOS.Platform.SDK;
+
+namespace BoundingBoxMetadataProvider
+{
+
+    public class Program : ServiceBase
+    {
+        private MediaProviderService _metadataProviderService;
+        private CancellationTokenSource _cts;
+        private Task _senderTask;
+        private List<MetadataProviderChannel> _metadataProviderChannels = new List<MetadataProviderChannel>();
+        private readonly MetadataSerializer _metadataSerializer = new MetadataSerializer();
+        private static int MAX_CHANNELS = 64;
+
+        private static DisplayColor RED = DisplayColor.ParseArgbString("#FFBB0000");
+        private static DisplayColor GREEN = DisplayColor.ParseArgbString("#FF00BB00");
+
+        public Program()
+        {
+            //Initilize the platform
+            VideoOS.Platform.SDK.Environment.Initialize();
+        }
+
+        public static void Main(string[] args)
+        {
+            ServiceBase.Run(new Program());
+        }
+
+
+        protected override void OnStart(string[] args)
+        {
+            
+            if (_metadataProviderService == null)
+            {
+
+                //Create hardware device definition with one bounding box metadata device per channel
+                List<MetadataDeviceDefintion> metadataDefinitions = new List<MetadataDeviceDefintion>();
+
+                for (int i = 0; i < MAX_CHANNELS; i++)
+                {
+                    metadataDefinitions.Add(MetadataDeviceDefintion.CreateBoundingBoxDevice());
+
+                }
+
+
+                HardwareDefinition hardwareDefinition = new HardwareDefinition(PhysicalAddress.Parse("70-B3-D5-B9-40-22"), "MetadataProvider")
+                {
+                    Firmware = "v10"
+                };
+                hardwareDefinition.MetadataDevices.AddRange(metadataDefinitions);
+
+                _metadataProviderService = new MediaProviderService();
+
+                int port = 52123;
+
+
+                _metadataProviderService.Init(port, "password", hardwareDefinition);
+            }
+
+            for (int i = 0; i < MAX_CHANNELS; i++)
+            {
+                //Create channel
+                MetadataProviderChannel metadataProviderChannel = _metadataProviderService.CreateMetadataProvider(i + 1, 1);
+                _metadataProviderChannels.Add(metadataProviderChannel);
+            }
+
+            StartMetadata();
+        }
+
+        void StartMetadata()
+        {
+
+            _cts = new CancellationTokenSource();
+            _senderTask = Task.Factory.StartNew(SendData, _cts.Token, TaskCreationOptions.LongRunning);
+        }
+
+        /// <summary>
+        /// Accept connections in a loop and handle each one on its own task
+        /// </summary>
+        private void SendData(object obj)
+        {
+            var cancellationToken = (CancellationToken)obj;
+
+
+            var ipAddress = IPAddress.Parse("0.0.0.0");
+
+            var ep = new IPEndPoint(ipAddress, 16385);
+
+            var socket = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            socket.Bind(ep);
+            socket.Listen(10);
+
+
+
+            while (true)
+            {
+                var handler = socket.Accept();
+
+                Task.Factory.StartNew(listenerThread, handler, TaskCreationOptions.None);
+
+                
+
+            }
+
+        }
+
+        private void listenerThread(object socket)
+        {
+            var mSocket = (Socket)socket;
+            byte[] buffer = new byte[64*1024];
+            var receivedCount = mSocket.Receive(buffer);
+            var message = "";
+            if (receivedCount > 2)
+            {
+                var t = buffer.Take(receivedCount).ToArray();
+                var xml = Encoding.UTF8.GetString(t);
+                var xmlDoc = new XmlDocument { XmlResolver = null };
+                xmlDoc.LoadXml(xml);
+                var utcTime = DateTime.UtcNow;
+
+                List<KeyValuePair<int, Rectangle>> boundingBoxes = new List<KeyValuePair<int, Rectangle>>();
+                string cameraId = "";
+                int channel = 1;
+                foreach (XmlNode node in xmlDoc.DocumentElement.ChildNodes)
+                {
+                    if (node.Name == "Channel")
+                    { 
+                        channel = int.Parse(node.InnerText);
+                        if (channel <= 0 || channel > MAX_CHANNELS)
+                        {
+                            mSocket.Close();
+                            return;
+                        }
+                    }
+                        
+                    if (node.Name == "CameraId")
+                    {
+                        cameraId = node.InnerText;
+                    }
+                    if (node.Name == "DateTime")
+                    {
+                        utcTime = DateTime.Parse(node.InnerText); 
+                    }
+                    if (node.Name == "BoundingBox")
+                    {
+                        var culture = new CultureInfo("en-US", false);
+                        float left = float.Parse(node.SelectSingleNode("Left").InnerText, culture.NumberFormat);
+                        float right = float.Parse(node.SelectSingleNode("Right").InnerText, culture.NumberFormat);
+                        float top = float.Parse(node.SelectSingleNode("Top").InnerText, culture.NumberFormat);
+                        float bottom = float.Parse(node.SelectSingleNode("Bottom").InnerText, culture.NumberFormat);
+                        left = (left *2) -1;
+                        right = (right * 2) - 1;
+                        top = 1- (top*2);
+                        bottom = 1 -(bottom * 2);
+                            int id = int.Parse(node.SelectSingleNode("Id").InnerText);
+                            message = node.SelectSingleNode("Label").InnerText;
+                            var boundingBox = new Rectangle
+                            {
+                                Left = left,
+                                Right = right, Top = top, Bottom = bottom,
+                                LineColor = message == "Mask" ? GREEN : RED
+                            };
+                            boundingBoxes.Add(new KeyValuePair<int, Rectangle>(id, boundingBox));
+                        
+                     
+
+                    }
+
+                }
+                TransmitMetadata(boundingBoxes, utcTime,cameraId, channel - 1);
+            }
+
+            mSocket.Close();
+        }
+
+        private void TransmitMetadata(List<KeyValuePair<int,Rectangle>> boundingBoxes, DateTime utcTime,string cameraId, int channel)
+        {
+           
+            // Object center
+            var centerOfGravity = new Vector
+            {
+                X = 0,
+                Y = 0
+            };
+            List<OnvifObject> objects = new List<OnvifObject>();
+            for (int i = 0; i < boundingBoxes.Count; i++)
+            {
+                var objectId = boundingBoxes[i].Key;
+                var boundingBox = boundingBoxes[i].Value;
+                // Create the bounding box metadata
+                var classCandidates = new OnvifClass();
+                classCandidates.ClassCandidates.Add(new ClassCandidate
+                {
+                    Type = boundingBox.LineColor == RED ? "No Mask" : "Mask"
+                });
+                var onvifObject = new OnvifObject();
+                onvifObject.ObjectId = objectId;
+                onvifObject.Appearance = new Appearance
+                {
+                    Shape = new Shape
+                    {
+                        BoundingBox = boundingBox,
+                        CenterOfGravity = centerOfGravity
+                    },
+                    Description = new DisplayText
+                    {
+                        // Set any choice of text accompagning the bounding box here:
+                        Value = boundingBox.LineColor == RED ? "No Mask" : "Mask",
+                        Color = boundingBox.LineColor
+                    },
+                    Class = classCandidates
+                };
+                objects.Add(onvifObject);
+            }
+
+            var metadata = new MetadataStream
+            {
+               VideoAnalyticsItems = { new VideoAnalytics
+               {
+                   Frames = { new Frame(utcTime) }
+               } }
+           };
+            metadata.VideoAnalyticsItems[0].Frames[0].Objects.AddRange(objects);
+
+            //Send the bounding box metadata to the metadata provider channel
+            if (!_metadataProviderChannels[channel].QueueMetadata(
+                    metadata,
+                    utcTime, // Time must be utc
+                    null))
+            {
+                Trace.WriteLine($"{DateTime.UtcNow}: Failed to write to channel");
+            }
+        }
+    }
+}
