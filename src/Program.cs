@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -71,7 +72,7 @@ namespace BoundingBoxMetadataProvider
                 int port = 52123;
 
 
-                _metadataProviderService.Init(port, "password", hardwareDefinition);
+                _metadataProviderService.Init(port, ConfigurationManager.AppSettings["Password"], hardwareDefinition);
             }
 
             for (int i = 0; i < MAX_CHANNELS; i++)
@@ -124,70 +125,96 @@ namespace BoundingBoxMetadataProvider
         private void listenerThread(object socket)
         {
             var mSocket = (Socket)socket;
-            byte[] buffer = new byte[64*1024];
-            var receivedCount = mSocket.Receive(buffer);
-            var message = "";
-            if (receivedCount > 2)
+            try
             {
-                var t = buffer.Take(receivedCount).ToArray();
-                var xml = Encoding.UTF8.GetString(t);
-                var xmlDoc = new XmlDocument { XmlResolver = null };
-                xmlDoc.LoadXml(xml);
-                var utcTime = DateTime.UtcNow;
-
-                List<KeyValuePair<int, Rectangle>> boundingBoxes = new List<KeyValuePair<int, Rectangle>>();
-                string cameraId = "";
-                int channel = 1;
-                foreach (XmlNode node in xmlDoc.DocumentElement.ChildNodes)
+                byte[] buffer = new byte[64*1024];
+                var receivedCount = mSocket.Receive(buffer);
+                var message = "";
+                if (receivedCount > 2)
                 {
-                    if (node.Name == "Channel")
-                    { 
-                        channel = int.Parse(node.InnerText);
-                        if (channel <= 0 || channel > MAX_CHANNELS)
+                    var xmlDoc = new XmlDocument { XmlResolver = null };
+                    while (true)
+                    {
+                        var t = buffer.Take(receivedCount).ToArray();
+                        var xml = Encoding.UTF8.GetString(t);
+                        try
                         {
-                            mSocket.Close();
-                            return;
+                            xmlDoc.LoadXml(xml);
+                            break;
+                        }
+                        catch (XmlException) when (receivedCount < buffer.Length)
+                        {
+                            // The message may come in several parts: read on until it parses or the client closes
+                            var more = mSocket.Receive(buffer, receivedCount, buffer.Length - receivedCount, SocketFlags.None);
+                            if (more == 0)
+                            {
+                                throw;
+                            }
+                            receivedCount += more;
                         }
                     }
-                        
-                    if (node.Name == "CameraId")
+                    var utcTime = DateTime.UtcNow;
+
+                    List<KeyValuePair<int, Rectangle>> boundingBoxes = new List<KeyValuePair<int, Rectangle>>();
+                    string cameraId = "";
+                    int channel = 1;
+                    foreach (XmlNode node in xmlDoc.DocumentElement.ChildNodes)
                     {
-                        cameraId = node.InnerText;
-                    }
-                    if (node.Name == "DateTime")
-                    {
-                        utcTime = DateTime.Parse(node.InnerText); 
-                    }
-                    if (node.Name == "BoundingBox")
-                    {
-                        var culture = new CultureInfo("en-US", false);
-                        float left = float.Parse(node.SelectSingleNode("Left").InnerText, culture.NumberFormat);
-                        float right = float.Parse(node.SelectSingleNode("Right").InnerText, culture.NumberFormat);
-                        float top = float.Parse(node.SelectSingleNode("Top").InnerText, culture.NumberFormat);
-                        float bottom = float.Parse(node.SelectSingleNode("Bottom").InnerText, culture.NumberFormat);
-                        left = (left *2) -1;
-                        right = (right * 2) - 1;
-                        top = 1- (top*2);
-                        bottom = 1 -(bottom * 2);
-                            int id = int.Parse(node.SelectSingleNode("Id").InnerText);
-                            message = node.SelectSingleNode("Label").InnerText;
-                            var boundingBox = new Rectangle
+                        if (node.Name == "Channel")
+                        { 
+                            channel = int.Parse(node.InnerText);
+                            if (channel <= 0 || channel > MAX_CHANNELS)
                             {
-                                Left = left,
-                                Right = right, Top = top, Bottom = bottom,
-                                LineColor = message == "Mask" ? GREEN : RED
-                            };
-                            boundingBoxes.Add(new KeyValuePair<int, Rectangle>(id, boundingBox));
+                                mSocket.Close();
+                                return;
+                            }
+                        }
+                        
+                        if (node.Name == "CameraId")
+                        {
+                            cameraId = node.InnerText;
+                        }
+                        if (node.Name == "DateTime")
+                        {
+                            utcTime = DateTime.Parse(node.InnerText, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal);
+                        }
+                        if (node.Name == "BoundingBox")
+                        {
+                            var culture = new CultureInfo("en-US", false);
+                            float left = float.Parse(node.SelectSingleNode("Left").InnerText, culture.NumberFormat);
+                            float right = float.Parse(node.SelectSingleNode("Right").InnerText, culture.NumberFormat);
+                            float top = float.Parse(node.SelectSingleNode("Top").InnerText, culture.NumberFormat);
+                            float bottom = float.Parse(node.SelectSingleNode("Bottom").InnerText, culture.NumberFormat);
+                            left = (left *2) -1;
+                            right = (right * 2) - 1;
+                            top = 1- (top*2);
+                            bottom = 1 -(bottom * 2);
+                                int id = int.Parse(node.SelectSingleNode("Id").InnerText);
+                                message = node.SelectSingleNode("Label").InnerText;
+                                var boundingBox = new Rectangle
+                                {
+                                    Left = left,
+                                    Right = right, Top = top, Bottom = bottom,
+                                    LineColor = message == "Mask" ? GREEN : RED
+                                };
+                                boundingBoxes.Add(new KeyValuePair<int, Rectangle>(id, boundingBox));
                         
                      
 
+                        }
+
                     }
-
+                    TransmitMetadata(boundingBoxes, utcTime,cameraId, channel - 1);
                 }
-                TransmitMetadata(boundingBoxes, utcTime,cameraId, channel - 1);
             }
-
-            mSocket.Close();
+            catch (Exception e)
+            {
+                Trace.WriteLine($"{DateTime.UtcNow}: Failed to read a detection: {e.Message}");
+            }
+            finally
+            {
+                mSocket.Close();
+            }
         }
 
         private void TransmitMetadata(List<KeyValuePair<int,Rectangle>> boundingBoxes, DateTime utcTime,string cameraId, int channel)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -37,15 +38,18 @@ namespace BoundingBoxMetadataProvider.Tests
                 + "</Detection>";
         }
 
-        // Sends one detection and waits until the service has handled it and closed the connection.
-        private static void Send(string xml)
+        // Sends one detection, in two parts when split is given, and waits until the service has handled it
+        // and closed the connection.
+        private static void Send(string xml, int split = 0)
         {
             using (var client = new TcpClient("127.0.0.1", 16385))
             {
                 client.ReceiveTimeout = 5000;
                 NetworkStream stream = client.GetStream();
                 byte[] bytes = Encoding.UTF8.GetBytes(xml);
-                stream.Write(bytes, 0, bytes.Length);
+                stream.Write(bytes, 0, split);
+                Thread.Sleep(split > 0 ? 200 : 0);
+                stream.Write(bytes, split, bytes.Length - split);
                 Assert.Equal(0, stream.Read(new byte[16], 0, 16));
             }
         }
@@ -104,6 +108,44 @@ namespace BoundingBoxMetadataProvider.Tests
                 Send(Detection(64));
 
                 Assert.StartsWith("64 ", reader.ReadLine());
+            }
+        }
+
+        [Fact]
+        public void ADetectionSentInPartsIsForwardedWhole()
+        {
+            using (var client = new TcpClient("127.0.0.1", 52123))
+            {
+                StreamReader reader = Connect(client, out _);
+
+                Send(Detection(5), 100);
+
+                Assert.StartsWith("5 ", reader.ReadLine());
+            }
+        }
+
+        [Fact]
+        public void ATimeWithAnOffsetIsQueuedAsUtcOnAHostNotAtUtc()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using (var client = new TcpClient("127.0.0.1", 52123))
+                {
+                    StreamReader reader = Connect(client, out _);
+
+                    Send(Detection(6).Replace("2026-12-13T10:00:00Z", "2026-12-13T11:00:00+01:00"));
+
+                    XElement frame = XElement.Parse(reader.ReadLine().Substring(2)).Descendants(Onvif + "Frame").Single();
+                    Assert.Equal("2026-12-13T10:00:00Z", (string)frame.Attribute("UtcTime"));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
     }

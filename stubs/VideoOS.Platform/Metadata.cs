@@ -103,9 +103,12 @@ namespace VideoOS.Platform.Metadata
         {
         }
 
+        /// <summary>
+        /// The time is taken as UTC, whatever its Kind, and written as such.
+        /// </summary>
         public Frame(DateTime utcTime)
         {
-            UtcTime = utcTime;
+            UtcTime = DateTime.SpecifyKind(utcTime, DateTimeKind.Utc);
         }
 
         [XmlAttribute]
