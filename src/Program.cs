@@ -25,7 +25,7 @@ namespace BoundingBoxMetadataProvider
     {
         private MediaProviderService _metadataProviderService;
         private CancellationTokenSource _cts;
-        private Task _senderTask;
+        private Task _listenerTask;
         private List<MetadataProviderChannel> _metadataProviderChannels = new List<MetadataProviderChannel>();
         private readonly MetadataSerializer _metadataSerializer = new MetadataSerializer();
         private static int MAX_CHANNELS = 64;
@@ -89,13 +89,13 @@ namespace BoundingBoxMetadataProvider
         {
 
             _cts = new CancellationTokenSource();
-            _senderTask = Task.Factory.StartNew(SendData, _cts.Token, TaskCreationOptions.LongRunning);
+            _listenerTask = Task.Factory.StartNew(AcceptConnections, _cts.Token, TaskCreationOptions.LongRunning);
         }
 
         /// <summary>
         /// Accept connections in a loop and handle each one on its own task
         /// </summary>
-        private void SendData(object obj)
+        private void AcceptConnections(object obj)
         {
             var cancellationToken = (CancellationToken)obj;
 
@@ -114,7 +114,7 @@ namespace BoundingBoxMetadataProvider
             {
                 var handler = socket.Accept();
 
-                Task.Factory.StartNew(listenerThread, handler, TaskCreationOptions.None);
+                Task.Factory.StartNew(HandleConnection, handler, TaskCreationOptions.None);
 
                 
 
@@ -122,14 +122,14 @@ namespace BoundingBoxMetadataProvider
 
         }
 
-        private void listenerThread(object socket)
+        private void HandleConnection(object socket)
         {
-            var mSocket = (Socket)socket;
+            var clientSocket = (Socket)socket;
             try
             {
                 byte[] buffer = new byte[64*1024];
-                var receivedCount = mSocket.Receive(buffer);
-                var message = "";
+                var receivedCount = clientSocket.Receive(buffer);
+                var label = "";
                 if (receivedCount > 2)
                 {
                     var xmlDoc = new XmlDocument { XmlResolver = null };
@@ -145,7 +145,7 @@ namespace BoundingBoxMetadataProvider
                         catch (XmlException) when (receivedCount < buffer.Length)
                         {
                             // The message may come in several parts: read on until it parses or the client closes
-                            var more = mSocket.Receive(buffer, receivedCount, buffer.Length - receivedCount, SocketFlags.None);
+                            var more = clientSocket.Receive(buffer, receivedCount, buffer.Length - receivedCount, SocketFlags.None);
                             if (more == 0)
                             {
                                 throw;
@@ -165,7 +165,7 @@ namespace BoundingBoxMetadataProvider
                             channel = int.Parse(node.InnerText);
                             if (channel <= 0 || channel > MAX_CHANNELS)
                             {
-                                mSocket.Close();
+                                clientSocket.Close();
                                 return;
                             }
                         }
@@ -190,12 +190,12 @@ namespace BoundingBoxMetadataProvider
                             top = 1- (top*2);
                             bottom = 1 -(bottom * 2);
                                 int id = int.Parse(node.SelectSingleNode("Id").InnerText);
-                                message = node.SelectSingleNode("Label").InnerText;
+                                label = node.SelectSingleNode("Label").InnerText;
                                 var boundingBox = new Rectangle
                                 {
                                     Left = left,
                                     Right = right, Top = top, Bottom = bottom,
-                                    LineColor = message == "Mask" ? GREEN : RED
+                                    LineColor = label == "Mask" ? GREEN : RED
                                 };
                                 boundingBoxes.Add(new KeyValuePair<int, Rectangle>(id, boundingBox));
                         
@@ -213,7 +213,7 @@ namespace BoundingBoxMetadataProvider
             }
             finally
             {
-                mSocket.Close();
+                clientSocket.Close();
             }
         }
 
