@@ -97,10 +97,9 @@ namespace BoundingBoxMetadataProvider
         /// </summary>
         private void AcceptConnections(object obj)
         {
-            var cancellationToken = (CancellationToken)obj;
 
 
-            var ipAddress = IPAddress.Parse("0.0.0.0");
+            var ipAddress = IPAddress.Any;
 
             var ep = new IPEndPoint(ipAddress, 16385);
 
@@ -135,8 +134,7 @@ namespace BoundingBoxMetadataProvider
                     var xmlDoc = new XmlDocument { XmlResolver = null };
                     while (true)
                     {
-                        var t = buffer.Take(receivedCount).ToArray();
-                        var xml = Encoding.UTF8.GetString(t);
+                        var xml = Encoding.UTF8.GetString(buffer, 0, receivedCount);
                         try
                         {
                             xmlDoc.LoadXml(xml);
