@@ -35,7 +35,7 @@ namespace BoundingBoxMetadataProvider
 
         public Program()
         {
-            //Initilize the platform
+            //Initialize the platform
             VideoOS.Platform.SDK.Environment.Initialize();
         }
 
@@ -246,7 +246,7 @@ namespace BoundingBoxMetadataProvider
                     },
                     Description = new DisplayText
                     {
-                        // Set any choice of text accompagning the bounding box here:
+                        // Set any choice of text accompanying the bounding box here:
                         Value = boundingBox.LineColor == RED ? "No Mask" : "Mask",
                         Color = boundingBox.LineColor
                     },
